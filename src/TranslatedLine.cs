@@ -1,0 +1,8 @@
+namespace GeminiSubtitleTranslator
+{
+    public class TranslatedLine
+    {
+        public int index { get; set; }
+        public string? content { get; set; }
+    }
+}
