@@ -285,12 +285,8 @@ namespace GeminiSubtitleTranslator
                         // spaces) into the plain "content" key so it binds to TranslatedLine.
                         response = Regex.Replace(response, @"""\s*content""", @"""content""");
 
-                        // Remove control characters and any characters that are not printable ASCII or Arabic script
+                        // Remove control characters
                         response = Regex.Replace(response, @"[\x00-\x1F]+", "");
-                        // After control characters are removed, any character outside printable
-                        // ASCII and the U+0600–U+06FF block is deleted, so text in other non-ASCII
-                        // scripts does not survive into the parsed result.
-                        response = Regex.Replace(response, @"[^\x20-\x7E\u0600-\u06FF]", "");
 #pragma warning restore
 
                         // Add retry logic for deserialization
