@@ -17,6 +17,10 @@ namespace SubtitleTranslator.Tests
             "3\r\n00:01:05,120 --> 00:01:07,000\r\nGood night\r\n";
 
         private readonly List<TranslationItem> _rows = new();
+        private readonly List<string> _log = new();
+        private int _linesPerRequest = 20;
+        // Called with the running translator after each row reaches the table, as Stop may be.
+        private Action<GeminiTranslator>? _onRow;
 
         // Builds the translator as MainWindow.ProcessNextFileInQueue does and returns the lines
         // of the written <file>.<lang>.srt.
@@ -26,8 +30,9 @@ namespace SubtitleTranslator.Tests
             File.WriteAllText(input, srt);
             string output = input.Replace(".srt", $".{language}.srt");
             string model = provider == "Google" ? "gemini-2.5-flash-latest" : "gemini-2.0-flash-lite";
-            var translator = new GeminiTranslator(new List<string>(keys), language, input, output, "A test description", 20, 0,
-                _ => { }, "auto", fullTranslation, _rows.Add, provider, model);
+            GeminiTranslator translator = null!;
+            translator = new GeminiTranslator(new List<string>(keys), language, input, output, "A test description", _linesPerRequest, 0,
+                _log.Add, "auto", fullTranslation, row => { _rows.Add(row); _onRow?.Invoke(translator); }, provider, model);
 
             await translator.Translate(new Progress<int>());
 
@@ -70,6 +75,19 @@ namespace SubtitleTranslator.Tests
 
             Assert.Equal("fa: Hello", lines[2]);
             Assert.Equal("Purchase license for full translation", lines[^2]);
+        }
+
+        [Fact]
+        public async Task StopEndsBeforeTheNextBatchAndStillWritesTheFile()
+        {
+            _linesPerRequest = 2;
+            _onRow = translator => translator.CancelTranslation();
+
+            string[] lines = await Translate(Source + "\r\n4\r\n00:02:00,000 --> 00:02:01,000\r\nBye\r\n", "GapGPT", "fa", true, "test-key-1");
+
+            Assert.Equal(new[] { "fa: Hello", "fa: How are you?", "Good night", "Bye" }, new[] { lines[2], lines[6], lines[11], lines[15] });
+            Assert.Equal(new[] { 1, 2 }, _rows.ConvertAll(r => r.LineNumber));
+            Assert.Contains("Translation stopped by user.", _log);
         }
 
         [Fact]
