@@ -15,6 +15,7 @@ namespace SubtitleTranslator.Tests
             "1\r\n00:00:01,000 --> 00:00:02,500\r\nHello\r\n\r\n" +
             "2\r\n00:00:03,000 --> 00:00:04,000\r\nHow are you?\r\nFine.\r\n\r\n" +
             "3\r\n00:01:05,120 --> 00:01:07,000\r\nGood night\r\n";
+        private const string FourCues = Source + "\r\n4\r\n00:02:00,000 --> 00:02:01,000\r\nBye\r\n";
 
         private readonly List<TranslationItem> _rows = new();
         private readonly List<string> _log = new();
@@ -71,7 +72,7 @@ namespace SubtitleTranslator.Tests
         [Fact]
         public async Task TrialTranslatesOnlyAFirstPart()
         {
-            string[] lines = await Translate(Source + "\r\n4\r\n00:02:00,000 --> 00:02:01,000\r\nBye\r\n", "GapGPT", "fa", false, "test-key-1");
+            string[] lines = await Translate(FourCues, "GapGPT", "fa", false, "test-key-1");
 
             Assert.Equal("fa: Hello", lines[2]);
             Assert.Equal("Purchase license for full translation", lines[^2]);
@@ -83,7 +84,7 @@ namespace SubtitleTranslator.Tests
             _linesPerRequest = 2;
             _onRow = translator => translator.CancelTranslation();
 
-            string[] lines = await Translate(Source + "\r\n4\r\n00:02:00,000 --> 00:02:01,000\r\nBye\r\n", "GapGPT", "fa", true, "test-key-1");
+            string[] lines = await Translate(FourCues, "GapGPT", "fa", true, "test-key-1");
 
             Assert.Equal(new[] { "fa: Hello", "fa: How are you?", "Good night", "Bye" }, new[] { lines[2], lines[6], lines[11], lines[15] });
             Assert.Equal(new[] { 1, 2 }, _rows.ConvertAll(r => r.LineNumber));
