@@ -1,9 +1,9 @@
 /*
  * Reads a WebVTT file into SubtitleItem cues whose start and end times are in milliseconds. Parse
  * cuts the text into blocks separated by blank lines. It treats each block's first line as an
- * identifier and its second as the timing, which it passes to TryParseVttTiming. That method
- * splits the timing on the arrow and gives each side to TryParseTimeSpan. Blocks whose timing does
- * not parse are dropped without notice.
+ * identifier, unless it holds the arrow, and the next line as the timing, which it passes to
+ * TryParseVttTiming. That method splits the timing on the arrow and gives each side to
+ * TryParseTimeSpan. Blocks whose timing does not parse are dropped without notice.
  */
 using System;
 using System.Collections.Generic;
@@ -19,9 +19,9 @@ namespace GeminiSubtitleTranslator
         public List<SubtitleItem> Parse(string filePath)
         {
             var lines = new List<SubtitleItem>();
-            // A separator is an empty line with either line ending. A line holding only spaces
-            // does not split blocks.
-            string[] rawLines = Regex.Split(File.ReadAllText(filePath), "\r?\n\r?\n");
+            // A separator is one or more empty lines with either line ending. A line holding only
+            // spaces does not split blocks.
+            string[] rawLines = Regex.Split(File.ReadAllText(filePath), "\r?\n(?:\r?\n)+");
             int lineNumber = 0;
 
 
@@ -30,15 +30,15 @@ namespace GeminiSubtitleTranslator
                 if (string.IsNullOrWhiteSpace(chunk) || chunk.StartsWith("WEBVTT")) continue;
 
                 string[] chunkLines = chunk.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                // Every block needs an identifier line. In a cue without one, the first text line
-                // is read as the timing, fails to parse, and the cue is skipped.
-                if (chunkLines.Length >= 2)
+                // The identifier line is optional; a first line holding the arrow is the timing.
+                int timingLine = chunkLines[0].Contains("-->") ? 0 : 1;
+                if (chunkLines.Length > timingLine)
                 {
                     string index = chunkLines[0];
-                    string timing = chunkLines[1];
+                    string timing = chunkLines[timingLine];
                     // The remaining lines are joined with \n into a single entry of Lines. A cue
                     // with no text gets one empty string.
-                    string text = string.Join("\n", chunkLines.Skip(2));
+                    string text = string.Join("\n", chunkLines.Skip(timingLine + 1));
 
                     if (TryParseVttTiming(timing, out TimeSpan startTime, out TimeSpan endTime))
                     {
@@ -60,22 +60,21 @@ namespace GeminiSubtitleTranslator
             startTime = TimeSpan.Zero;
             endTime = TimeSpan.Zero;
 
-            // Requires exactly " --> " with single spaces. Cue settings break parsing:
-            // "00:00:01.000 --> 00:00:02.000 align:start" leaves " align:start" on the end part,
-            // which then splits into five pieces and is rejected.
+            // Requires exactly " --> " with single spaces. Cue settings after the end time, as in
+            // "00:00:01.000 --> 00:00:02.000 align:start", are cut off before the end is parsed.
             string[] parts = timingLine.Split(new[] { " --> " }, StringSplitOptions.None);
             if (parts.Length != 2) return false;
 
             if (!TryParseTimeSpan(parts[0], out startTime)) return false;
-            if (!TryParseTimeSpan(parts[1], out endTime)) return false;
+            if (!TryParseTimeSpan(parts[1].Split(' ', '\t')[0], out endTime)) return false;
 
             return true;
         }
 
         /// <summary>
-        /// Accepts only four numeric parts in hours:minutes:seconds.milliseconds form. For example,
+        /// Accepts four numeric parts in hours:minutes:seconds.milliseconds form. For example,
         /// 01:02:03.450 gives 1 h 2 min 3 s 450 ms. The short mm:ss.ttt form has three parts and is
-        /// rejected. Number format errors are caught and reported as false.
+        /// read with zero hours. Number format errors are caught and reported as false.
         /// </summary>
         private bool TryParseTimeSpan(string timeString, out TimeSpan timeSpan)
         {
@@ -83,6 +82,7 @@ namespace GeminiSubtitleTranslator
             try
             {
                 string[] timeParts = timeString.Split(':', '.');
+                if (timeParts.Length == 3) timeParts = timeParts.Prepend("0").ToArray();
                 if (timeParts.Length != 4) return false;
 
                 int hours = int.Parse(timeParts[0]);
