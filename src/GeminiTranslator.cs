@@ -214,6 +214,7 @@ namespace GeminiSubtitleTranslator
                 // finished.
                 if (batch.Count == 0)
                 {
+                    progress.Report(100);
                     break;
                 }
 
@@ -479,8 +480,7 @@ namespace GeminiSubtitleTranslator
         /// <summary>
         /// Calls TranslateText up to three times and returns the first non-empty reply, or null.
         /// Waits of 2000 ms and then 4000 ms come between attempts, and there is no wait after the
-        /// last one. A cancellation during a wait throws out of this method instead of returning
-        /// null.
+        /// last one. A cancellation during a wait ends the attempts and returns null.
         /// </summary>
         private async Task<string?> TranslateTextWithRetry(string text, CancellationToken cancellationToken)
         {
@@ -547,7 +547,8 @@ namespace GeminiSubtitleTranslator
                     // log and null.
                     int delay = initialDelay * (int)Math.Pow(2, retryCount);
                     _logAction?.Invoke($"Waiting {delay}ms before retrying...");
-                    await Task.Delay(delay, cancellationToken);
+                    try { await Task.Delay(delay, cancellationToken); }
+                    catch (OperationCanceledException) { return null; }
                 }
                 retryCount++;
             }

@@ -22,6 +22,8 @@ namespace SubtitleTranslator.Tests
         private int _linesPerRequest = 20;
         // Called with the running translator after each row reaches the table, as Stop may be.
         private Action<GeminiTranslator>? _onRow;
+        // Called with the running translator and each log message, as Stop may be.
+        private Action<GeminiTranslator, string>? _onLog;
 
         // Builds the translator as MainWindow.ProcessNextFileInQueue does and returns the lines
         // of the written <file>.<lang>.srt.
@@ -29,11 +31,11 @@ namespace SubtitleTranslator.Tests
         {
             string input = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".srt");
             File.WriteAllText(input, srt);
-            string output = input.Replace(".srt", $".{language}.srt");
+            string output = Path.ChangeExtension(input, $".{language}.srt");
             string model = provider == "Google" ? "gemini-2.5-flash-latest" : "gemini-2.0-flash-lite";
             GeminiTranslator translator = null!;
             translator = new GeminiTranslator(new List<string>(keys), language, input, output, "A test description", _linesPerRequest, 0,
-                _log.Add, "auto", fullTranslation, row => { _rows.Add(row); _onRow?.Invoke(translator); }, provider, model);
+                message => { _log.Add(message); _onLog?.Invoke(translator, message); }, "auto", fullTranslation, row => { _rows.Add(row); _onRow?.Invoke(translator); }, provider, model);
 
             await translator.Translate(new Progress<int>());
 
@@ -89,6 +91,17 @@ namespace SubtitleTranslator.Tests
             Assert.Equal(new[] { "fa: Hello", "fa: How are you?", "Good night", "Bye" }, new[] { lines[2], lines[6], lines[11], lines[15] });
             Assert.Equal(new[] { 1, 2 }, _rows.ConvertAll(r => r.LineNumber));
             Assert.Contains("Translation stopped by user.", _log);
+        }
+
+        [Fact]
+        public async Task StopDuringARequestStillWritesTheFile()
+        {
+            _onLog = (translator, message) => { if (message.StartsWith("Using API Key")) translator.CancelTranslation(); };
+
+            string[] lines = await Translate(Source, "GapGPT", "fa", true, "test-key-1");
+
+            Assert.Equal(new[] { "Hello", "Good night" }, new[] { lines[2], lines[11] });
+            Assert.Empty(_rows);
         }
 
         [Fact]
