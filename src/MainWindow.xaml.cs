@@ -727,11 +727,15 @@ namespace GeminiSubtitleTranslator
             btnStartTranslation.IsEnabled = false;
             btnStopTranslation.IsEnabled = true;
             await ProcessNextFileInQueue();
+            // Stop leaves the queue marked as running until the cancelled run has ended here.
             _isQueueProcessing = false;
             btnStartTranslation.IsEnabled = true;
             btnStopTranslation.IsEnabled = false;
-            lblProgress.Content = "All translations completed.";
-            MessageBox.Show("All files processed.", "Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (!_queueCts.IsCancellationRequested)
+            {
+                lblProgress.Content = "All translations completed.";
+                MessageBox.Show("All files processed.", "Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
             UpdateDragDropHintVisibility();
         }
 
@@ -815,7 +819,7 @@ namespace GeminiSubtitleTranslator
             {
                 string destinationLanguage = (cmbTargetLanguage.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "fa";
                 string sourceLanguage = (cmbSourceLanguage.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "auto";
-                string destinationFilePath = currentFilePath.Replace(".srt", $".{destinationLanguage}.srt");
+                string destinationFilePath = Path.ChangeExtension(currentFilePath, $".{destinationLanguage}.srt");
                 string description = txtDescription.Text;
                 if (string.IsNullOrWhiteSpace(description))
                 {
@@ -920,8 +924,6 @@ namespace GeminiSubtitleTranslator
             }
             _queueCts?.Cancel();
             _geminiTranslator?.CancelTranslation();
-            _isQueueProcessing = false;
-            btnStartTranslation.IsEnabled = true;
             btnStopTranslation.IsEnabled = false;
             lblProgress.Content = "Translation queue stopped.";
             MessageBox.Show("Translation queue has been stopped.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
