@@ -218,7 +218,6 @@ namespace GeminiSubtitleTranslator
                     break;
                 }
 
-                // --- 1. PREPARE BATCH ---
                 var batchForTranslation = batch.Select(b => new { index = b.Key, content = string.Join("\n", b.Value.Lines) }).Where(x => !string.IsNullOrWhiteSpace(x.content)).ToList();
 
                 // Lines whose joined text is blank are left out of the request. If the whole batch
@@ -239,7 +238,6 @@ namespace GeminiSubtitleTranslator
                     if (_translationSpeed > 0) { await Task.Delay(_translationSpeed); }
                     continue;
                 }
-                // --- END PREPARE BATCH ---
 
                 _logAction?.Invoke($"Translating lines {batch.First().Key + 1} to {batch.Last().Key + 1}.");
                 List<TranslatedLine>? translatedLines = null;
@@ -569,26 +567,25 @@ namespace GeminiSubtitleTranslator
                 throw new InvalidOperationException("No API key provided.");
             }
 
-            string originalApiKey;
+            string apiKey;
             // The non-Google provider ignores key rotation and always uses the first key; the
             // Google branch uses the shared index that SwitchApiKey moves.
             if (_apiProvider == "GapGPT")
             {
-                originalApiKey = _apiKeys[0].Trim(); // GapGPT uses the first key
+                apiKey = _apiKeys[0].Trim(); // GapGPT uses the first key
                 _logAction?.Invoke($"Using API Key for {_apiProvider}.");
             }
             else
             {
-                originalApiKey = _apiKeys[_currentApiKeyIndex].Trim();
+                apiKey = _apiKeys[_currentApiKeyIndex].Trim();
                 _logAction?.Invoke($"Using API Key Index {_currentApiKeyIndex} ({_apiProvider}).");
             }
 
             // Checked after trimming, so a key made only of whitespace is also rejected.
-            if (string.IsNullOrEmpty(originalApiKey))
+            if (string.IsNullOrEmpty(apiKey))
             {
                 throw new InvalidOperationException("API key is empty.");
             }
-            string description = _description;
 
             if (_apiProvider == "GapGPT")
             {
@@ -596,7 +593,7 @@ namespace GeminiSubtitleTranslator
                 string modelToUse = !string.IsNullOrWhiteSpace(_modelName) ? _modelName : "gemini-2.5-flash-lite";
                 _logAction?.Invoke($"Using model: {modelToUse}");
 
-                string molePrompt = $"{description}\nYou are an assistant that translates subtitles to {_targetLanguage}.\n" +
+                string prompt = $"{_description}\nYou are an assistant that translates subtitles to {_targetLanguage}.\n" +
                                    "You will receive an array of objects like:\n[{'index': '1', 'content': 'Hello'}]\n" +
                                    "Respond ONLY with a valid JSON array of the same structure, with 'content' translated.\n" +
                                    "DO NOT add any extra text, markdown, or explanation. ONLY the JSON.";
@@ -606,7 +603,7 @@ namespace GeminiSubtitleTranslator
                 var payload = new
                 {
                     model = modelToUse,
-                    messages = new[] { new { role = "user", content = molePrompt + "\n\nInput:\n" + text } },
+                    messages = new[] { new { role = "user", content = prompt + "\n\nInput:\n" + text } },
                     temperature = 0.7
                 };
 
@@ -622,7 +619,7 @@ namespace GeminiSubtitleTranslator
                     requestMessage.Content = content;
 
                     // GapGPT uses standard Bearer Token
-                    requestMessage.Headers.TryAddWithoutValidation("Authorization", $"Bearer {originalApiKey}");
+                    requestMessage.Headers.TryAddWithoutValidation("Authorization", $"Bearer {apiKey}");
 
                     // The cancellation token aborts the HTTP call itself, not only the waits
                     // between calls.
@@ -658,7 +655,7 @@ namespace GeminiSubtitleTranslator
                 string modelName = !string.IsNullOrWhiteSpace(_modelName) ? _modelName : "gemini-1.5-flash-latest";
                 _logAction?.Invoke($"Using model: {modelName}");
 
-                string prompt = $"{description}\n" +
+                string prompt = $"{_description}\n" +
                      "You will receive the following JSON type:\n" +
                      "class SubtitleObject(typing.TypedDict): { index: int, content: str }\n" +
                      "Request: list[SubtitleObject]. Response: list[SubtitleObject].\n" +
@@ -666,7 +663,7 @@ namespace GeminiSubtitleTranslator
 
                 // A new client and model are created for every call, so a key change made by
                 // SwitchApiKey takes effect on the next attempt.
-                var googleAI = new GoogleAI(apiKey: originalApiKey);
+                var googleAI = new GoogleAI(apiKey: apiKey);
 
                 var content = new Content(text: prompt);
 
