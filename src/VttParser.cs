@@ -18,42 +18,39 @@ namespace GeminiSubtitleTranslator
     {
         public List<SubtitleItem> Parse(string filePath)
         {
-            var lines = new List<SubtitleItem>();
+            var cues = new List<SubtitleItem>();
             // A separator is one or more empty lines with either line ending. A line holding only
             // spaces does not split blocks.
-            string[] rawLines = Regex.Split(File.ReadAllText(filePath), "\r?\n(?:\r?\n)+");
-            int lineNumber = 0;
+            string[] chunks = Regex.Split(File.ReadAllText(filePath), "\r?\n(?:\r?\n)+");
 
 
-            foreach (string chunk in rawLines)
+            foreach (string chunk in chunks)
             {
                 if (string.IsNullOrWhiteSpace(chunk) || chunk.StartsWith("WEBVTT")) continue;
 
                 string[] chunkLines = chunk.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                 // The identifier line is optional; a first line holding the arrow is the timing.
-                int timingLine = chunkLines[0].Contains("-->") ? 0 : 1;
-                if (chunkLines.Length > timingLine)
+                int timingIndex = chunkLines[0].Contains("-->") ? 0 : 1;
+                if (chunkLines.Length > timingIndex)
                 {
-                    string index = chunkLines[0];
-                    string timing = chunkLines[timingLine];
+                    string timing = chunkLines[timingIndex];
                     // The remaining lines are joined with \n into a single entry of Lines. A cue
                     // with no text gets one empty string.
-                    string text = string.Join("\n", chunkLines.Skip(timingLine + 1));
+                    string text = string.Join("\n", chunkLines.Skip(timingIndex + 1));
 
                     if (TryParseVttTiming(timing, out TimeSpan startTime, out TimeSpan endTime))
                     {
-                        lines.Add(new SubtitleItem
+                        cues.Add(new SubtitleItem
                         {
                             StartTime = (int)startTime.TotalMilliseconds,
                             EndTime = (int)endTime.TotalMilliseconds,
                             Lines = new List<string> { text }
                         });
-                        lineNumber++;
                     }
                 }
             }
 
-            return lines;
+            return cues;
         }
         private bool TryParseVttTiming(string timingLine, out TimeSpan startTime, out TimeSpan endTime)
         {
