@@ -21,7 +21,7 @@ namespace GeminiSubtitleTranslator
         private static readonly string ApiKeysFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SubtitleTranslator",
-            "apiKeys.json");
+            ApiKeysFileName);
 
         private const string ApiKeysFileName = "apiKeys.json";
 
