@@ -411,7 +411,7 @@ namespace GeminiSubtitleTranslator
         public static NetworkInterface? GetActiveEthernetOrWifiNetworkInterface()
         {
             return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(a => a.OperationalStatus == OperationalStatus.Up && (a.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || a.NetworkInterfaceType == NetworkInterfaceType.Ethernet) &&
-                          (a.GetIPProperties().GatewayAddresses).Any(g => g.Address.AddressFamily.ToString() == System.Net.Sockets.AddressFamily.InterNetwork.ToString()));
+                          a.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork));
         }
 
         public void SetDNS(string NIC, string[] DNS)
